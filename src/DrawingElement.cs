@@ -1,0 +1,38 @@
+using System;
+using System.Drawing.Drawing2D;
+
+/// <summary>
+/// Sorts by depth so farther elements come first and nearer ones paint over them; an element with
+/// neither alliance nor line sorts as farthest.
+/// </summary>
+internal class DrawingElement : IComparable {
+	internal Alliance a;
+	internal Line line;
+
+	public DrawingElement (Alliance a) {
+		this.a = a;
+	}
+
+	public DrawingElement (Line l) {
+		line = l;
+	}
+
+	internal double d { get {
+		if (a != null)
+			return a.proj.z;
+		else if (line != null)
+			return line.d;
+		else return 1e12;
+	} }
+
+	public int CompareTo(object o) {
+		if (o is DrawingElement) {
+			DrawingElement a = (DrawingElement)o;
+			// The difference is scaled by 100000 before truncation, so depths closer than 0.00001
+			// compare as equal.
+			return (int)(100000 * (a.d - this.d));
+		}
+		else
+			throw new System.ArgumentException("Not a drawing element: " + o);
+	}
+}
