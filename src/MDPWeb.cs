@@ -12,10 +12,9 @@ class MDPWeb
 {
 	private static void Main(string[] args)
 	{
-		// The data folder comes from the second argument, not the first; with zero or one argument
-		// the "data/" folder is used, and every file name is appended to it directly, so it needs
-		// a trailing separator.
-		new MDPWeb().Run(args.Length > 1 ? args[1] : "data/");
+		// The data folder comes from the first argument; with none the "data/" folder is used, and
+		// every file name is appended to it directly, so it needs a trailing separator.
+		new MDPWeb().Run(args.Length > 0 ? args[0] : "data/");
 	}
 
 	internal Hashtable Alliances = new Hashtable();
