@@ -37,7 +37,7 @@ class MDPWeb
 	private float[] forceFactors;
 	private Hashtable saveOnExit = new Hashtable();
 	private string prefix;
-	private void Run(string prefix)
+	internal void Run(string prefix)
 	{
 		// Possibly redundant, but
 		// I don't know what culture the file I/O uses
