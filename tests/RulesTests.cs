@@ -4,8 +4,8 @@ using System.Drawing;
 using Xunit;
 
 public class RulesTests {
-	static Alliance MakeAlliance(MDPWeb web, string name, int ns, float score, Vector3 location) {
-		Alliance a = new Alliance { Name = name, ShortName = name, NS = ns, Score = score, Radius = 10, Location = location };
+	static Alliance MakeAlliance(MDPWeb web, string name, Vector3 location) {
+		Alliance a = new Alliance { Name = name, ShortName = name, NS = 2000000, Radius = 10, Location = location };
 		web.Alliances[name] = a;
 		return a;
 	}
@@ -13,9 +13,9 @@ public class RulesTests {
 	[Fact]
 	public void TreatyPartnersPullAndOthersPush() {
 		MDPWeb web = new MDPWeb();
-		Alliance a = MakeAlliance(web, "A", 2000000, 1, new Vector3());
-		Alliance b = MakeAlliance(web, "B", 2000000, 1, new Vector3(200, 0, 0));
-		Alliance c = MakeAlliance(web, "C", 2000000, 1, new Vector3(0, 100, 0));
+		Alliance a = MakeAlliance(web, "A", new Vector3());
+		Alliance b = MakeAlliance(web, "B", new Vector3(200, 0, 0));
+		Alliance c = MakeAlliance(web, "C", new Vector3(0, 100, 0));
 		Treaty t = new Treaty { Name = "AB", Strength = 1000, Type = new TreatyType { Name = "MDP", Strength = 8 } };
 		foreach (Alliance m in new[] { a, b }) {
 			t.Alliances[m.Name] = m;
