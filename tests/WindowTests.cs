@@ -109,8 +109,8 @@ public class WindowTests : IDisposable {
 
 		Point centre = OnWindow(() => new Point(form.ClientSize.Width / 2 + (int)a.proj.x, form.ClientSize.Height / 2 + (int)a.proj.y));
 		Raise("OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, centre.X, centre.Y, 0));
-		Thread.Sleep(200);
-		Assert.True(OnWindow(() => a.Selected && b.TreatyWithSelected != null && c.TreatyWithSelected == null && form.Text.EndsWith("(Paused)")));
+		WaitUntil(() => OnWindow(() => a.Selected));
+		Assert.True(OnWindow(() => b.TreatyWithSelected != null && c.TreatyWithSelected == null && form.Text.EndsWith("(Paused)")));
 		Color drawn = OnWindow(() => { Bitmap shot = new Bitmap(form.ClientSize.Width, form.ClientSize.Height); form.DrawToBitmap(shot, form.ClientRectangle); return shot.GetPixel(centre.X - 8, centre.Y); });
 		Assert.NotEqual(Color.Black.ToArgb(), drawn.ToArgb());
 
@@ -119,7 +119,7 @@ public class WindowTests : IDisposable {
 		Raise("OnClick", EventArgs.Empty);
 		foreach (Keys k in new[] { Keys.Left, Keys.Left, Keys.PageUp, Keys.Up, Keys.B, Keys.V, Keys.N })
 			Raise("OnKeyDown", new KeyEventArgs(k));
-		Thread.Sleep(200);
+		Thread.Sleep(200); // lets a frame place the orbiting camera before F frees it
 		// The free camera turned a quarter turn by A steps sideways, so its distance stays 795.
 		foreach (Keys k in new[] { Keys.F }.Concat(Enumerable.Repeat(Keys.A, 79)).Concat(new[] { Keys.Up, Keys.F, Keys.Space }))
 			Raise("OnKeyDown", new KeyEventArgs(k));
