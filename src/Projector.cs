@@ -1,3 +1,5 @@
+using System;
+
 internal class Projector {
 	public Vector3 camera, forward, up, right;
 	public double baseline = 1000;
@@ -15,9 +17,9 @@ internal class Projector {
 		this.camera = camera;
 		this.forward = (lookat - camera).Normalise();
 		up = up.Normalise();
-		// If up is parallel to forward the cross product is zero, so a different vector is
-		// substituted.
-		if (up.Dot(forward) == 1)
+		// If up is parallel or opposite to forward the cross product is zero, so a different
+		// vector is substituted.
+		if (Math.Abs(up.Dot(forward)) == 1)
 			up = new Vector3(forward.y, -forward.z, forward.x);
 		this.right = (forward * up).Normalise();
 		up = this.right * this.forward;

@@ -43,6 +43,10 @@ public class RulesTests {
 
 		Line behind = new Line(new Vector3(0, -10, 0), new Vector3(5, -20, 0), 1, Color.White, p);
 		Assert.False(behind.visible);
+
+		// Looking straight down with world up, up is opposite the view direction.
+		p.SetVectors(new Vector3(0, 0, 1000), new Vector3(), new Vector3(0, 0, 1));
+		Assert.False(p.Project(new Vector3(10, 20, 0)).IsNaN());
 	}
 
 	[Fact]
