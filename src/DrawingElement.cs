@@ -28,9 +28,9 @@ internal class DrawingElement : IComparable {
 	public int CompareTo(object o) {
 		if (o is DrawingElement) {
 			DrawingElement a = (DrawingElement)o;
-			// The difference is scaled by 100000 before truncation, so depths closer than 0.00001
-			// compare as equal.
-			return (int)(100000 * (a.d - this.d));
+			// The difference is scaled by 100000 and held to -1..1 before truncation, so depths
+			// closer than 0.00001 compare as equal and large gaps cannot overflow the int.
+			return (int)Math.Max(-1, Math.Min(1, 100000 * (a.d - this.d)));
 		}
 		else
 			throw new System.ArgumentException("Not a drawing element: " + o);
