@@ -594,8 +594,9 @@ class MDPWeb
 			}
 		}
 		b.Color = Color.Gray;
-		h.DrawString(version, f6, new SolidBrush(Color.Gray), 5, s.Height - (5 + fss[0] * 1.3f));
-		h.DrawString("Camera mode: " + (freecam ? "Free" : "Centred"), f6, new SolidBrush(Color.Gray), 5, s.Height - (5 + fss[0] * 2.6f));
+		h.DrawString(version, f6, b, 5, s.Height - (5 + fss[0] * 1.3f));
+		h.DrawString("Camera mode: " + (freecam ? "Free" : "Centred"), f6, b, 5, s.Height - (5 + fss[0] * 2.6f));
+		h.Dispose();
 		f.Refresh();
 	}
 
