@@ -395,9 +395,7 @@ class MDPWeb
 					// partners' centre, so pulling toward them gives a positive value.
 					double tension = ((Vector3)a.TreatyForces[a4]).Dot((loc - a.Location).Normalise());
 					int isat = (int) tension;
-					// The per-million figure uses integer arithmetic, so isat times a million can
-					// overflow for tensions above about 2,147.
-					wdat.Write(" with " + a4.GetNamesWithout(a) + "; [size=1]total NS " + FormatNS(a4.NS) + ", tension " + isat + " (" + (isat * 1000000 / a.NS) + " per M NS)[/size]");
+					wdat.Write(" with " + a4.GetNamesWithout(a) + "; [size=1]total NS " + FormatNS(a4.NS) + ", tension " + isat + " (" + (isat * 1000000L / a.NS) + " per M NS)[/size]");
 					wdat.WriteLine();
 				}
 				wdat.WriteLine();
