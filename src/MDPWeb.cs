@@ -75,19 +75,19 @@ class MDPWeb
 
 		// Read NS list
 		Console.WriteLine("Reading alliance NS list ...");
-		ArrayList NSList = Read("nslist.txt");
-		foreach (string[] line0 in NSList) {
-			if (line0.Length == 0)
+		ArrayList lines = Read("nslist.txt");
+		foreach (string[] line in lines) {
+			if (line.Length == 0)
 				continue;
-			if (line0.Length != 11) {
-				Console.WriteLine("Warning: Wrong count (" + line0.Length + ") on line starting " + line0[0]);
+			if (line.Length != 11) {
+				Console.WriteLine("Warning: Wrong count (" + line.Length + ") on line starting " + line[0]);
 				continue;
 			}
 			Alliance a = new Alliance();
-			a.Name = line0[1];
-			a.NS = num(line0[4]);
-			a.Score = float.Parse(line0[6]);
-			a.Nukes = num(line0[10]);
+			a.Name = line[1];
+			a.NS = num(line[4]);
+			a.Score = float.Parse(line[6]);
+			a.Nukes = num(line[10]);
 			// Radius grows with the cube root of NS, so size reflects volume: an NS of 1,000,000
 			// gives 100 / 10 = 10.
 			a.Radius = (int) (Math.Pow(a.NS, 1.0/3.0) / 10.0);
@@ -101,41 +101,41 @@ class MDPWeb
 
 		// Read treaty types
 		Console.WriteLine("Reading treaty type list ...");
-		NSList = Read("treatytypes.txt");
-		foreach (string[] line1 in NSList) {
-			if (line1.Length == 0)
+		lines = Read("treatytypes.txt");
+		foreach (string[] line in lines) {
+			if (line.Length == 0)
 				continue;
-			if (line1.Length != 4) {
-				Console.WriteLine("Warning: Wrong count (" + line1.Length + ") on line starting " + line1[0]);
+			if (line.Length != 4) {
+				Console.WriteLine("Warning: Wrong count (" + line.Length + ") on line starting " + line[0]);
 				continue;
 			}
 			TreatyType ty = new TreatyType();
-			ty.Name = line1[0];
-			ty.Length = num(line1[1]);
-			ty.Strength = num(line1[2]);
-			ty.Color = Color.FromName(line1[3]);
+			ty.Name = line[0];
+			ty.Length = num(line[1]);
+			ty.Strength = num(line[2]);
+			ty.Color = Color.FromName(line[3]);
 			TreatyTypes[ty.Name] = ty;
 		}
 		Console.WriteLine("" + TreatyTypes.Count + " treaty types loaded");
 
 		// Read alliance extra info
 		Console.WriteLine("Reading alliance extra info list ...");
-		NSList = Read("alliances.txt");
-		foreach (string[] line2 in NSList) {
-			if (line2.Length == 0)
+		lines = Read("alliances.txt");
+		foreach (string[] line in lines) {
+			if (line.Length == 0)
 				continue;
-			if (line2.Length != 4) {
-				Console.WriteLine("Warning: Wrong count (" + line2.Length + ") on line starting " + line2[0]);
+			if (line.Length != 4) {
+				Console.WriteLine("Warning: Wrong count (" + line.Length + ") on line starting " + line[0]);
 				continue;
 			}
-			Alliance a = LongAlliances[line2[0]] as Alliance;
+			Alliance a = LongAlliances[line[0]] as Alliance;
 			if (a == null) {
-				Console.WriteLine("Alliance " + line2[0] + " not found in NS list, skipping");
+				Console.WriteLine("Alliance " + line[0] + " not found in NS list, skipping");
 				continue;
 			}
-			a.ShortName = line2[1];
-			a.Color = Color.FromName(line2[2]);
-			a.Color2 = Color.FromName(line2[3]);
+			a.ShortName = line[1];
+			a.Color = Color.FromName(line[2]);
+			a.Color2 = Color.FromName(line[3]);
 			if (a.ShortName == "")
 				a.ShortName = a.Name;
 			// Only alliances listed in alliances.txt enter the simulation; those found only in the
@@ -145,24 +145,24 @@ class MDPWeb
 
 		// Treaty list
 		Console.WriteLine("Reading treaty list ...");
-		NSList = Read("treaties.txt");
-		foreach (string[] line3 in NSList) {
-			if (line3.Length == 0)
+		lines = Read("treaties.txt");
+		foreach (string[] line in lines) {
+			if (line.Length == 0)
 				continue;
-			if (line3.Length < 4) {
-				Console.WriteLine("Warning: Too few columns (" + line3.Length + ") on line starting " + line3[0]);
+			if (line.Length < 4) {
+				Console.WriteLine("Warning: Too few columns (" + line.Length + ") on line starting " + line[0]);
 				continue;
 			}
 			Treaty t = new Treaty();
-			t.Name = line3[0];
-			t.Type = TreatyTypes[line3[1]] as TreatyType;
+			t.Name = line[0];
+			t.Type = TreatyTypes[line[1]] as TreatyType;
 			if (t.Type == null) {
-				Console.WriteLine("Treaty type " + line3[1] + " not found, skipping treaty " + line3[0]);
+				Console.WriteLine("Treaty type " + line[1] + " not found, skipping treaty " + line[0]);
 				continue;
 			}
 			// Strength is stored as an integer in thousandths: a file value of 0.75 becomes 750.
-			t.Strength = (int) (1000 * float.Parse(line3[2]));
-			string[] words = line3[3].Split(',');
+			t.Strength = (int) (1000 * float.Parse(line[2]));
+			string[] words = line[3].Split(',');
 			foreach (string word in words) {
 				Alliance ta = Alliances[word] as Alliance;
 				if (ta == null) {
@@ -176,8 +176,8 @@ class MDPWeb
 				t.Alliances[ta.Name] = ta;
 				t.NS += ta.NS;
 			}
-			if (line3.Length > 4)
-				t.Topic = Int32.Parse(line3[4]);
+			if (line.Length > 4)
+				t.Topic = Int32.Parse(line[4]);
 			Treaties[t] = t;
 		}
 		Console.WriteLine("" + Treaties.Count + " treaties loaded");
@@ -185,40 +185,40 @@ class MDPWeb
 		// seed initial locations
 		Console.WriteLine("Seeding initial locations");
 		if (File.Exists(prefix + "locations.txt")) {
-			NSList = Read("locations.txt");
-			foreach (string[] line4 in NSList) {
+			lines = Read("locations.txt");
+			foreach (string[] line in lines) {
 				// The Status row must come with at least seven columns; older files with seven or
 				// eight columns keep the default visibility flags.
-				if (line4[0] == "Status") {
-					gen = Int32.Parse(line4[1]);
-					Options["AutoSpin"] = line4[2];
+				if (line[0] == "Status") {
+					gen = Int32.Parse(line[1]);
+					Options["AutoSpin"] = line[2];
 					// The saved flag here is the paused state, so a web saved while paused
 					// restarts and pauses again after one step.
-					autosave = line4[3] == "True";
-					d = Int32.Parse(line4[4]);
-					theta = Int32.Parse(line4[5]);
-					phi = Int32.Parse(line4[6]);
-					if (line4.Length >= 9) {
-						showblocs = line4[7] == "True";
-						showbilateral = line4[8] == "True";
+					autosave = line[3] == "True";
+					d = Int32.Parse(line[4]);
+					theta = Int32.Parse(line[5]);
+					phi = Int32.Parse(line[6]);
+					if (line.Length >= 9) {
+						showblocs = line[7] == "True";
+						showbilateral = line[8] == "True";
 					}
-					if (line4.Length >= 10)
-						showwars = line4[9] == "True";
+					if (line.Length >= 10)
+						showwars = line[9] == "True";
 					continue;
 				}
-				if (line4.Length < 7)
+				if (line.Length < 7)
 					continue;
-				Alliance a = Alliances[line4[0]] as Alliance;
+				Alliance a = Alliances[line[0]] as Alliance;
 				if (a == null) {
-					Console.WriteLine(" Alliance " + line4[0] + " not found, skipping");
+					Console.WriteLine(" Alliance " + line[0] + " not found, skipping");
 					continue;
 				}
-				a.Location.x = Double.Parse(line4[1]);
-				a.Location.y = Double.Parse(line4[2]);
-				a.Location.z = Double.Parse(line4[3]);
-				a.Velocity.x = Double.Parse(line4[4]);
-				a.Velocity.y = Double.Parse(line4[5]);
-				a.Velocity.z = Double.Parse(line4[6]);
+				a.Location.x = Double.Parse(line[1]);
+				a.Location.y = Double.Parse(line[2]);
+				a.Location.z = Double.Parse(line[3]);
+				a.Velocity.x = Double.Parse(line[4]);
+				a.Velocity.y = Double.Parse(line[5]);
+				a.Velocity.z = Double.Parse(line[6]);
 			}
 		}
 		Random rnd = new Random();
