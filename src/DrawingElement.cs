@@ -1,5 +1,4 @@
 using System;
-using System.Drawing.Drawing2D;
 
 /// <summary>
 /// Sorts by depth so farther elements come first and nearer ones paint over them; an element with
@@ -27,10 +26,10 @@ internal class DrawingElement : IComparable {
 
 	public int CompareTo(object o) {
 		if (o is DrawingElement) {
-			DrawingElement a = (DrawingElement)o;
+			DrawingElement other = (DrawingElement)o;
 			// The difference is scaled by 100000 and held to -1..1 before truncation, so depths
 			// closer than 0.00001 compare as equal and large gaps cannot overflow the int.
-			return (int)Math.Max(-1, Math.Min(1, 100000 * (a.d - this.d)));
+			return (int)Math.Max(-1, Math.Min(1, 100000 * (other.d - this.d)));
 		}
 		else
 			throw new System.ArgumentException("Not a drawing element: " + o);
