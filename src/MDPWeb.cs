@@ -357,13 +357,13 @@ class MDPWeb
 			wdat = new StreamWriter(prefix + "treatycompendium.txt", false, Encoding.Default);
 
 		//Save positions
-		ArrayList a2 = new ArrayList();
+		ArrayList sortedAlliances = new ArrayList();
 		foreach (Alliance a in Alliances.Values)
-			a2.Add(a);
+			sortedAlliances.Add(a);
 		// Sorting relies on Alliance ordering, giving a stable file order between runs.
-		a2.Sort();
+		sortedAlliances.Sort();
 		int count = 1;
-		foreach (Alliance a in a2) {
+		foreach (Alliance a in sortedAlliances) {
 			if (saveOnExit["Status"] != null)
 				wpos.WriteLine(a.ShortName + "\t" + a.Location.x + "\t" + a.Location.y + "\t" + a.Location.z + "\t" + a.Velocity.x + "\t" + a.Velocity.y + "\t" + a.Velocity.z);
 
@@ -371,31 +371,31 @@ class MDPWeb
 			if (saveOnExit["TreatyCompendium"] != null) {
 				wdat.WriteLine("[b]" + (count++) + ") " + a.Name + "[/b]\nColour: " + a.Color.Name + "\nNS: " + FormatNS(a.NS) + "; Score: " + a.Score + "\n");
 				// They're sorted the same way anyway, why reinvent the wheel
-				ArrayList a3 = new ArrayList();
-				foreach (Treaty a4 in a.Treaties.Values)
-					a3.Add(a4);
-				a3.Sort();
-				foreach (Treaty a4 in a3) {
-					if (a4.Alliances.Count < 2)
+				ArrayList sortedTreaties = new ArrayList();
+				foreach (Treaty t in a.Treaties.Values)
+					sortedTreaties.Add(t);
+				sortedTreaties.Sort();
+				foreach (Treaty t in sortedTreaties) {
+					if (t.Alliances.Count < 2)
 						continue;
 					wdat.Write("[i]");
-					wdat.Write(a4.Topic != 0 ? "[url=http://forums.cybernations.net/?showtopic=" + a4.Topic + "]" + a4.Name + "[/url]" : a4.Name);
-					wdat.Write("[/i]: " + a4.Type.Name);
-					if (a4.Alliances.Count > 2)
+					wdat.Write(t.Topic != 0 ? "[url=http://forums.cybernations.net/?showtopic=" + t.Topic + "]" + t.Name + "[/url]" : t.Name);
+					wdat.Write("[/i]: " + t.Type.Name);
+					if (t.Alliances.Count > 2)
 						wdat.Write(" bloc");
 					Vector3 loc = new Vector3();
-					foreach (Alliance u in a4.Alliances.Values)
+					foreach (Alliance u in t.Alliances.Values)
 						if (a != u)
 							loc += u.Location;
 					// Divides by the other members' count; the check above guarantees at least two
 					// members.
-					loc *= 1.0 / (a4.Alliances.Count - 1);
+					loc *= 1.0 / (t.Alliances.Count - 1);
 
 					// Tension is the treaty force projected onto the direction toward the
 					// partners' centre, so pulling toward them gives a positive value.
-					double tension = ((Vector3)a.TreatyForces[a4]).Dot((loc - a.Location).Normalise());
-					int isat = (int) tension;
-					wdat.Write(" with " + a4.GetNamesWithout(a) + "; [size=1]total NS " + FormatNS(a4.NS) + ", tension " + isat + " (" + (isat * 1000000L / a.NS) + " per M NS)[/size]");
+					double tension = ((Vector3)a.TreatyForces[t]).Dot((loc - a.Location).Normalise());
+					int intTension = (int) tension;
+					wdat.Write(" with " + t.GetNamesWithout(a) + "; [size=1]total NS " + FormatNS(t.NS) + ", tension " + intTension + " (" + (intTension * 1000000L / a.NS) + " per M NS)[/size]");
 					wdat.WriteLine();
 				}
 				wdat.WriteLine();
