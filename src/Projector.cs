@@ -28,8 +28,8 @@ internal class Projector {
 	}
 
 	public Vector3 Project(Vector3 worldCoords) {
-		Vector3 towework = worldCoords - this.camera;
-		Vector3 r = new Vector3(towework.Dot(right), -towework.Dot(up), towework.Dot(forward));
+		Vector3 relative = worldCoords - this.camera;
+		Vector3 r = new Vector3(relative.Dot(right), -relative.Dot(up), relative.Dot(forward));
 		// A point in the camera plane is pushed far behind it so the division is defined and it
 		// counts as invisible.
 		if (r.z == 0)
