@@ -226,7 +226,7 @@ class MDPWeb
 		// on each axis.
 		foreach (Alliance a in Alliances.Values)
 			if (a.Location.Mag2 == 0)
-				a.Location = new Vector3((double) (-40 + rnd.Next(80)), (double) (-40 + rnd.Next(80)), (double) (-40 + rnd.Next(80)));
+				a.Location = new Vector3(-40 + rnd.Next(80), -40 + rnd.Next(80), -40 + rnd.Next(80));
 
 		// Create form
 		Form f = new DBForm();
